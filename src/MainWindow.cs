@@ -756,7 +756,7 @@ namespace HerobrineLauncher
                     await Task.Run(() =>
                     {
                         Directory.CreateDirectory(runtimeDir);
-                        ZipFile.ExtractToDirectory(javaZip, runtimeDir);
+                        ExtractZipOverwrite(javaZip, runtimeDir);
                         File.Delete(javaZip);
                     });
                     _progressBar.IsIndeterminate = false;
@@ -783,7 +783,7 @@ namespace HerobrineLauncher
                     await Task.Run(() =>
                     {
                         Directory.CreateDirectory(gameDir);
-                        ZipFile.ExtractToDirectory(clientZip, gameDir);
+                        ExtractZipOverwrite(clientZip, gameDir);
                         File.Delete(clientZip);
                     });
                     _progressBar.IsIndeterminate = false;
@@ -819,6 +819,28 @@ namespace HerobrineLauncher
 
             var files = Directory.GetFiles(dir, "javaw.exe", SearchOption.AllDirectories);
             return files.FirstOrDefault();
+        }
+
+        private static void ExtractZipOverwrite(string zipPath, string destDir)
+        {
+            // Распаковка с перезаписью: остатки прерванной распаковки не мешают переустановке
+            string root = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            using (ZipArchive archive = ZipFile.OpenRead(zipPath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string target = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                    if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("Файл архива вне папки распаковки: " + entry.FullName);
+                    if (string.IsNullOrEmpty(entry.Name))
+                    {
+                        Directory.CreateDirectory(target);
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    entry.ExtractToFile(target, true);
+                }
+            }
         }
 
         private async Task DownloadFileWithFallbackAsync(string relPath, string destPath)
@@ -912,7 +934,7 @@ namespace HerobrineLauncher
 
             // Кавычим аргументы с пробелами
             var cleanedArgs = argsList.Select(a => a.Contains(" ") ? $"\"{a}\"" : a);
-            File.WriteAllLines(argsFile, cleanedArgs, Encoding.UTF8);
+            File.WriteAllLines(argsFile, cleanedArgs, new UTF8Encoding(false));
 
             var psi = new ProcessStartInfo
             {
