@@ -224,45 +224,45 @@ namespace HerobrineLauncher
             };
 
             // Дно сундука
-            var cb = new LinearGradientBrush
+            var chestBottomBrush = new LinearGradientBrush
             {
                 StartPoint = new Point(0.5, 0),
                 EndPoint = new Point(0.5, 1)
             };
-            cb.GradientStops.Add(new GradientStop(Color.FromRgb(14, 52, 64), 0.0));
-            cb.GradientStops.Add(new GradientStop(Color.FromArgb(0, 9, 28, 35), 1.0));
+            chestBottomBrush.GradientStops.Add(new GradientStop(Color.FromRgb(14, 52, 64), 0.0));
+            chestBottomBrush.GradientStops.Add(new GradientStop(Color.FromArgb(0, 9, 28, 35), 1.0));
 
-            var cr1 = new Rectangle { Width = 180, Height = 35, Fill = cb, RadiusX = 2, RadiusY = 2 };
-            Canvas.SetLeft(cr1, 10);
-            Canvas.SetTop(cr1, 100);
-            chestDrawing.Children.Add(cr1);
+            var chestBottom = new Rectangle { Width = 180, Height = 35, Fill = chestBottomBrush, RadiusX = 2, RadiusY = 2 };
+            Canvas.SetLeft(chestBottom, 10);
+            Canvas.SetTop(chestBottom, 100);
+            chestDrawing.Children.Add(chestBottom);
 
             // Верхушка сундука
-            var cr5 = new Rectangle { Width = 48, Height = 12, Fill = new SolidColorBrush(Color.FromRgb(28, 20, 22)) };
-            Canvas.SetLeft(cr5, 76);
-            Canvas.SetTop(cr5, 96);
-            chestDrawing.Children.Add(cr5);
+            var chestTop = new Rectangle { Width = 48, Height = 12, Fill = new SolidColorBrush(Color.FromRgb(28, 20, 22)) };
+            Canvas.SetLeft(chestTop, 76);
+            Canvas.SetTop(chestTop, 96);
+            chestDrawing.Children.Add(chestTop);
 
             // Лицо сундука
-            var cr2 = new Rectangle { Width = 96, Height = 96, Fill = new SolidColorBrush(Color.FromRgb(44, 30, 32)) };
-            Canvas.SetLeft(cr2, 52);
-            Canvas.SetTop(cr2, 8);
-            chestDrawing.Children.Add(cr2);
+            var chestFace = new Rectangle { Width = 96, Height = 96, Fill = new SolidColorBrush(Color.FromRgb(44, 30, 32)) };
+            Canvas.SetLeft(chestFace, 52);
+            Canvas.SetTop(chestFace, 8);
+            chestDrawing.Children.Add(chestFace);
 
-            var cr3 = new Rectangle { Width = 96, Height = 24, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
-            Canvas.SetLeft(cr3, 52);
-            Canvas.SetTop(cr3, 8);
-            chestDrawing.Children.Add(cr3);
+            var chestTopBand = new Rectangle { Width = 96, Height = 24, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
+            Canvas.SetLeft(chestTopBand, 52);
+            Canvas.SetTop(chestTopBand, 8);
+            chestDrawing.Children.Add(chestTopBand);
 
-            var cr4 = new Rectangle { Width = 12, Height = 36, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
-            Canvas.SetLeft(cr4, 52);
-            Canvas.SetTop(cr4, 32);
-            chestDrawing.Children.Add(cr4);
+            var chestLeftBand = new Rectangle { Width = 12, Height = 36, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
+            Canvas.SetLeft(chestLeftBand, 52);
+            Canvas.SetTop(chestLeftBand, 32);
+            chestDrawing.Children.Add(chestLeftBand);
 
-            var cr41 = new Rectangle { Width = 12, Height = 36, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
-            Canvas.SetLeft(cr41, 136);
-            Canvas.SetTop(cr41, 32);
-            chestDrawing.Children.Add(cr41);
+            var chestRightBand = new Rectangle { Width = 12, Height = 36, Fill = new SolidColorBrush(Color.FromRgb(20, 14, 10)) };
+            Canvas.SetLeft(chestRightBand, 136);
+            Canvas.SetTop(chestRightBand, 32);
+            chestDrawing.Children.Add(chestRightBand);
 
             // Щеколда
             var lock1 = new Rectangle { Width = 14, Height = 12, Fill = new SolidColorBrush(Color.FromRgb(28, 18, 20)) };
