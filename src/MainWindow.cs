@@ -349,7 +349,7 @@ namespace HerobrineLauncher
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(18, 14, 18, 14)
             };
-            var serverBox_sp = new StackPanel();
+            var serverBoxPanel = new StackPanel();
 
             // Индикатор статуса
             var statusPanel = new StackPanel { Orientation = Orientation.Horizontal };
@@ -377,7 +377,7 @@ namespace HerobrineLauncher
             };
             statusPanel.Children.Add(_serverStatusDot);
             statusPanel.Children.Add(_serverStatusText);
-            serverBox_sp.Children.Add(statusPanel);
+            serverBoxPanel.Children.Add(statusPanel);
 
             var serverAddr = new TextBlock
             {
@@ -386,7 +386,7 @@ namespace HerobrineLauncher
                 Foreground = new SolidColorBrush(Color.FromRgb(180, 190, 215)),
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            serverBox_sp.Children.Add(serverAddr);
+            serverBoxPanel.Children.Add(serverAddr);
 
             var dirInfo = new TextBlock
             {
@@ -395,7 +395,7 @@ namespace HerobrineLauncher
                 Foreground = new SolidColorBrush(Color.FromRgb(130, 140, 165)),
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            serverBox_sp.Children.Add(dirInfo);
+            serverBoxPanel.Children.Add(dirInfo);
 
             var graphicsInfo = new TextBlock
             {
@@ -404,9 +404,9 @@ namespace HerobrineLauncher
                 Foreground = new SolidColorBrush(Color.FromRgb(160, 140, 210)),
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            serverBox_sp.Children.Add(graphicsInfo);
+            serverBoxPanel.Children.Add(graphicsInfo);
 
-            serverBox.Child = serverBox_sp;
+            serverBox.Child = serverBoxPanel;
             Grid.SetColumn(serverBox, 0);
             centerGrid.Children.Add(serverBox);
 
@@ -419,7 +419,7 @@ namespace HerobrineLauncher
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(18, 12, 18, 12)
             };
-            var rightBox_sp = new StackPanel();
+            var rightBoxPanel = new StackPanel();
 
             var nickLabel = new TextBlock
             {
@@ -429,7 +429,7 @@ namespace HerobrineLauncher
                 Foreground = new SolidColorBrush(Color.FromRgb(170, 180, 205)),
                 Margin = new Thickness(0, 0, 0, 5)
             };
-            rightBox_sp.Children.Add(nickLabel);
+            rightBoxPanel.Children.Add(nickLabel);
 
             _nickBox = new TextBox
             {
@@ -449,7 +449,7 @@ namespace HerobrineLauncher
                 _config.Nickname = _nickBox.Text.Trim();
                 SaveConfig();
             };
-            rightBox_sp.Children.Add(_nickBox);
+            rightBoxPanel.Children.Add(_nickBox);
 
             var ramLabel = new TextBlock
             {
@@ -459,7 +459,7 @@ namespace HerobrineLauncher
                 Foreground = new SolidColorBrush(Color.FromRgb(170, 180, 205)),
                 Margin = new Thickness(0, 10, 0, 6)
             };
-            rightBox_sp.Children.Add(ramLabel);
+            rightBoxPanel.Children.Add(ramLabel);
 
             var ramContainer = new Border
             {
@@ -499,11 +499,11 @@ namespace HerobrineLauncher
                 _ramButtons[i] = ramBtn;
             }
             ramContainer.Child = ramGrid;
-            rightBox_sp.Children.Add(ramContainer);
+            rightBoxPanel.Children.Add(ramContainer);
 
             UpdateRamButtons();
 
-            rightBox.Child = rightBox_sp;
+            rightBox.Child = rightBoxPanel;
             Grid.SetColumn(rightBox, 2);
             centerGrid.Children.Add(rightBox);
 
